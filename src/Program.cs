@@ -28,6 +28,7 @@ namespace ConsoleApplication1
                 Visa.StatusDesc(rm, status, buff);
                 Console.Out.WriteLine("viOpen: " + buff.ToString());
                 Console.ReadKey();
+                status = Visa.Close(rm);
                 return;
             }
             // Reads after this wait 5 s before timing out; WaitOPC and CheckError loop on that
@@ -78,9 +79,10 @@ namespace ConsoleApplication1
             {
                 Console.Out.WriteLine("Data ready");
 
-                // Binary 64-bit real format is what the block parsing below expects; ASCII data
-                // would not decode.
+                // Binary 64-bit real format, little-endian (SWAPped) as BitConverter reads it on a
+                // PC, is what the block parsing below expects; ASCII data would not decode.
                 status = Visa.Printf(vi, "FORMat REAL,64\n");
+                status = Visa.Printf(vi, "FORMat:BORDer SWAPped\n");
                 // FDATA is returned for the selected trace, so Noise must be the selected
                 // parameter before the query.
                 status = Visa.Printf(vi, ":CALCulate:PARameter:SELect \"Noise\"\n");
@@ -90,24 +92,24 @@ namespace ConsoleApplication1
                 byte[] resBytes = new byte[2];
                 uint res;
 
-                if (Visa.Read(vi, resBytes, 2, out res) < 0) return;
+                if (Visa.Read(vi, resBytes, 2, out res) < 0) { Visa.Close(vi); Visa.Close(rm); return; }
                 // The reply is an IEEE 488.2 definite-length block: '#', one digit giving how many
                 // length digits follow, then the length digits, then the payload. This reads that
                 // single digit from the two bytes just read.
                 uint nChars = Convert.ToUInt32(System.Text.Encoding.ASCII.GetString(resBytes, 1, 1));
-                if (nChars == 0) return;
+                if (nChars == 0) { Visa.Close(vi); Visa.Close(rm); return; }
 
                 resBytes = new byte[nChars];
-                if (Visa.Read(vi, resBytes, nChars, out res) < 0) return;
+                if (Visa.Read(vi, resBytes, nChars, out res) < 0) { Visa.Close(vi); Visa.Close(rm); return; }
                 // The length field gives the payload byte count; for 21 points in REAL,64 that is
                 // 21 * 8 = 168 bytes.
                 uint nBytes = Convert.ToUInt32(System.Text.Encoding.ASCII.GetString(resBytes, 0, (int)nChars));
-                if (nBytes == 0) return;
+                if (nBytes == 0) { Visa.Close(vi); Visa.Close(rm); return; }
 
                 // One extra byte is read past the payload to also take the terminating line feed,
                 // so the next query starts on a clean input buffer.
                 resBytes = new byte[nBytes + 1];
-                if (Visa.Read(vi, resBytes, nBytes + 1, out res) < 0) return;
+                if (Visa.Read(vi, resBytes, nBytes + 1, out res) < 0) { Visa.Close(vi); Visa.Close(rm); return; }
 
                 // The loop trusts the point count set earlier rather than nBytes; a short payload
                 // throws in BitConverter and is reported per point.
@@ -116,8 +118,8 @@ namespace ConsoleApplication1
                 {
                     try
                     {
-                    // Each value is 8 bytes starting at offset i * 8; BitConverter uses host byte
-                    // order, so the decoded values depend on the byte order the instrument sends.
+                    // Each value is 8 bytes starting at offset i * 8, in the little-endian order
+                    // requested above.
                     data[i] = BitConverter.ToDouble(resBytes, i * 8);
                     // Frequency is derived from the linear sweep: step = (12000 - 100) / 20 = 595
                     // MHz, so point 1 is 695 MHz and point 20 is 12000 MHz.

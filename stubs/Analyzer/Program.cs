@@ -1,6 +1,7 @@
 // Stand-in for the noise figure analyzer: takes the program's SCPI commands on 127.0.0.1:8888 and
 // answers its queries. The noise figure rises linearly from 1 dB at 0 Hz to 4 dB at 12 GHz.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -16,6 +17,7 @@ namespace Analyzer
         static List<string> parameters = new List<string>();
         static double start = 100e6, stop = 12e9, userStart = 0, userStop = 12e9;
         static int points = 201;
+        static bool swapped;
 
         static void Main(string[] args)
         {
@@ -83,12 +85,21 @@ namespace Analyzer
                 case "CALCulate:MARKer1:FUNCtion:DOMain:USER:STOP":
                     userStop = Number(argument);
                     break;
+                case "FORMat:BORDer":
+                    swapped = argument.ToUpperInvariant().StartsWith("SWAP");
+                    break;
                 case "CALCulate:MARKer1:Y?":
                     return Reply(noise.Where((value, i) => frequencies[i] >= userStart && frequencies[i] <= userStop).Max().ToString("R", CultureInfo.InvariantCulture));
                 case "CALCulate:DATA?":
-                    // IEEE 488.2 definite-length block of doubles in this machine's byte order
-                    string length = (points * 8).ToString();
-                    return Encoding.ASCII.GetBytes("#" + length.Length + length).Concat(noise.SelectMany(BitConverter.GetBytes)).Append((byte)'\n').ToArray();
+                    // IEEE 488.2 definite-length block of doubles, big-endian unless FORMat:BORDer SWAPped
+                    byte[] data = new byte[points * 8];
+                    for (int i = 0; i < points; i++)
+                        if (swapped)
+                            BinaryPrimitives.WriteDoubleLittleEndian(data.AsSpan(i * 8), noise[i]);
+                        else
+                            BinaryPrimitives.WriteDoubleBigEndian(data.AsSpan(i * 8), noise[i]);
+                    string length = data.Length.ToString();
+                    return Encoding.ASCII.GetBytes("#" + length.Length + length).Concat(data).Append((byte)'\n').ToArray();
             }
             return null;
         }
