@@ -79,8 +79,8 @@ namespace ConsoleApplication1
             {
                 Console.Out.WriteLine("Data ready");
 
-                // Binary 64-bit real format, little-endian (SWAPped) as BitConverter reads it on a
-                // PC, is what the block parsing below expects; ASCII data would not decode.
+                // Binary 64-bit real format is what the block parsing below expects; ASCII data
+                // would not decode.
                 status = Visa.Printf(vi, "FORMat REAL,64\n");
                 status = Visa.Printf(vi, "FORMat:BORDer SWAPped\n");
                 // FDATA is returned for the selected trace, so Noise must be the selected
