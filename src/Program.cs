@@ -22,7 +22,7 @@ namespace ConsoleApplication1
             Console.Write("Enter instrument address: ");
             string adr = Console.In.ReadLine().Trim();
             string str_vi = string.Concat("TCPIP::", adr, "::8888::SOCKET::NFSA");
-            status = Visa.Open(rm, str_vi, ViAccessMode.VI_EXCLUSIVE_LOCK, (uint)10000, out vi);
+            status = Visa.Open(rm, str_vi, ViAccessMode.VI_EXCLUSIVE_LOCK, 10000, out vi);
             if (status < ViStatus.VI_SUCCESS)
             {
                 Visa.StatusDesc(rm, status, buff);
